@@ -11,11 +11,12 @@ namespace ScFemtetAddIn
     /// </summary>
     public class ParametricIFClient : IDisposable
     {
-        [DllImport("kernel32.dll", SetLastError = true)]
+        // Mono の既定の設定は "kernel32.dll" を内部関数に割り当てるため、拡張子を付けずに指定する
+        [DllImport("kernel32", SetLastError = true)]
         extern static IntPtr LoadLibrary(string lpFileName);
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         extern static IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
-        [DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32", SetLastError = true)]
         extern static bool FreeLibrary(IntPtr hModule);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
