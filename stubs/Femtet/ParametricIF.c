@@ -44,8 +44,9 @@ unsigned FindFreeFemtet(void)
 
     while (proc != NULL && pid == 0 && (entry = readdir(proc)) != NULL)
     {
-        if (isdigit((unsigned char)entry->d_name[0]) && is_femtet((unsigned)atoi(entry->d_name)))
-            pid = (unsigned)atoi(entry->d_name);
+        pid = isdigit((unsigned char)entry->d_name[0]) ? (unsigned)atoi(entry->d_name) : 0;
+        if (!is_femtet(pid))
+            pid = 0;
     }
     if (proc != NULL)
         closedir(proc);
@@ -80,8 +81,14 @@ const char *GetLastErrorMsg(void) { return last_error; }
 
 const char *Internal_GetLastXTPath(void) { return last_xt; }
 
+/* プロジェクトが開かれているか */
+static int project_open(void)
+{
+    return project_file[0] != '\0' ? 1 : fail("プロジェクトが開かれていません", "");
+}
+
 /* プロジェクトファイルを開き、その中に記録されたモデルのパスを復元する */
-static int open_project(const char *path)
+int LoadProject(const char *path)
 {
     FILE *f = fopen(path, "r");
     char *slash;
@@ -115,31 +122,20 @@ int OpenNewProject(void)
     if (fd < 0)
         return fail("新規プロジェクトを作成できません: ", dir);
     close(fd);
-    return open_project(path);
+    return LoadProject(path);
 }
 
-int LoadProject(const char *path)
-{
-    return open_project(path);
-}
+int Internal_InitDefaultAnalysisSettings(void) { return project_open(); }
 
-int Internal_InitDefaultAnalysisSettings(void)
-{
-    return project_file[0] != '\0' ? 1 : fail("プロジェクトが開かれていません", "");
-}
-
-int Internal_CreateNewModel(int isAdd)
-{
-    return project_file[0] != '\0' ? 1 : fail("プロジェクトが開かれていません", "");
-}
+int Internal_CreateNewModel(int isAdd) { return project_open(); }
 
 /* モデルファイルをインポートし、そのパスをプロジェクトに記録する */
 int Internal_ImportSolidWorksBody(const char *path)
 {
     FILE *f;
 
-    if (project_file[0] == '\0')
-        return fail("プロジェクトが開かれていません", "");
+    if (!project_open())
+        return 0;
     if ((f = fopen(path, "rb")) == NULL)
         return fail("モデルファイルが読み込めません: ", path);
     fclose(f);

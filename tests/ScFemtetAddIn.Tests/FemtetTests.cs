@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 
 using Microsoft.Win32;
 using SpaceClaim.Api.V261;
@@ -36,8 +35,13 @@ namespace ScFemtetAddIn.Tests
             myFO.SetValue(null, null);
             foreach (Process femtet in Process.GetProcessesByName("Femtet").Where(p => !femtetsBefore.Contains(p.Id)))
                 femtet.Kill();
-            Registry.ClassesRoot.CreateSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY).SetValue("", macroPath);
+            RegisterMacro(macroPath);
             File.Delete(design);
+        }
+
+        static void RegisterMacro(string path)
+        {
+            Registry.ClassesRoot.CreateSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY).SetValue("", path);
         }
 
         static FemtetOperation Operation => (FemtetOperation)myFO.GetValue(null);
@@ -114,14 +118,12 @@ namespace ScFemtetAddIn.Tests
                     Registry.ClassesRoot.DeleteSubKeyTree(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY);
                     break;
                 case "older Femtet": // ELF の Femtet.exe のファイルバージョンは 0.0
-                    Registry.ClassesRoot.CreateSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY)
-                        .SetValue("", Path.Combine(Path.GetDirectoryName(macroPath), FemtetOperation.FEMTET_EXE_NAME));
+                    RegisterMacro(Path.Combine(Path.GetDirectoryName(macroPath), FemtetOperation.FEMTET_EXE_NAME));
                     break;
                 case "no Femtet.exe": // マクロだけがあり、Femtet.exe と ParametricIF.dll のないフォルダー
                     Directory.CreateDirectory(folder);
                     File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
-                    Registry.ClassesRoot.CreateSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY)
-                        .SetValue("", Path.Combine(folder, Path.GetFileName(macroPath)));
+                    RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
                     break;
             }
 
