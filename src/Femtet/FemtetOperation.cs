@@ -325,6 +325,7 @@ namespace ScFemtetAddIn
                 if (!myFem.Load(dllPath))
                 {
                     ErrMsg = "ParametricIF.dllのロードに失敗しました";
+                    myFem = null;
                     return false;
                 }
             }
@@ -694,7 +695,7 @@ namespace ScFemtetAddIn
                 // 別のプロジェクトの[Femtetプロジェクトパス]と[インポートするSldworksModelのファイル名]の取得
                 if (FemtetProjFileName == string.Empty)
                 {
-                    SetNewProjectPath();
+                    if (!SetNewProjectPath()) return false;
                     IsCreateNewFemtetProj = true;
                 }
                 else
@@ -710,7 +711,7 @@ namespace ScFemtetAddIn
                                 IsCreateNewFemtetProj = false;
                                 break;
                             case DialogResult.No: // 新規Femtetプロジェクトで開始
-                                SetNewProjectPath();
+                                if (!SetNewProjectPath()) return false;
                                 IsCreateNewFemtetProj = true;
                                 break;
                             default: // それ以外
@@ -719,7 +720,7 @@ namespace ScFemtetAddIn
                     }
                     else
                     {
-                        SetNewProjectPath();
+                        if (!SetNewProjectPath()) return false;
                         IsCreateNewFemtetProj = true;
                     }
                 }

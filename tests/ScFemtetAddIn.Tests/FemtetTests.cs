@@ -21,6 +21,7 @@ namespace ScFemtetAddIn.Tests
         readonly string macroPath = Registry.ClassesRoot.OpenSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY).GetValue("") as string;
         readonly int[] femtetsBefore = Process.GetProcessesByName("Femtet").Select(p => p.Id).ToArray();
         readonly string design = Path.GetTempFileName();
+        readonly string tmpDir = Environment.GetEnvironmentVariable("TMPDIR");
 
         public FemtetTests()
         {
@@ -36,6 +37,7 @@ namespace ScFemtetAddIn.Tests
             foreach (Process femtet in Process.GetProcessesByName("Femtet").Where(p => !femtetsBefore.Contains(p.Id)))
                 femtet.Kill();
             RegisterMacro(macroPath);
+            Environment.SetEnvironmentVariable("TMPDIR", tmpDir);
             File.Delete(design);
         }
 
@@ -108,6 +110,7 @@ namespace ScFemtetAddIn.Tests
         [InlineData("macro missing", "Femtetマクロが有効化されていません")]
         [InlineData("older Femtet", "このアドインは、Femtet Ver.2025.0以上が必要です。")]
         [InlineData("no Femtet.exe", "Femtetの起動に失敗しました")]
+        [InlineData("no new project", "新規プロジェクトを作成できません")]
         public void ExportToFemtet_ErrorPaths_ShowTheirMessage(string femtet, string message)
         {
             OpenDesign("design one");
@@ -125,6 +128,9 @@ namespace ScFemtetAddIn.Tests
                     File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
                     RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
                     break;
+                case "no new project": // 一時フォルダーがファイルのため、Femtet は新規プロジェクトを作れない
+                    Environment.SetEnvironmentVariable("TMPDIR", design);
+                    break;
             }
 
             string[] boxes = Execute(ExportToFemtetCapsule.CommandName);
@@ -132,6 +138,25 @@ namespace ScFemtetAddIn.Tests
             Assert.StartsWith(message, Assert.Single(boxes));
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ExportToFemtet_AfterParametricIFFailedToLoad_LoadsItAgain()
+        {
+            OpenDesign("design one");
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
+            RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
+            Assert.StartsWith("Femtetの起動に失敗しました", Assert.Single(Execute(ExportToFemtetCapsule.CommandName)));
+
+            // Femtet のインストールを終えてから、もう一度実行する
+            foreach (string file in new[] { FemtetOperation.FEMTET_EXE_NAME, FemtetOperation.PARAM_IF_DLL_NAME })
+                File.Copy(Path.Combine(Path.GetDirectoryName(macroPath), file), Path.Combine(folder, file));
+
+            Assert.Empty(Execute(ExportToFemtetCapsule.CommandName));
+            Assert.Equal("design one", File.ReadAllText(ImportedXTPath));
+            Directory.Delete(folder, true);
         }
 
         [Theory]
