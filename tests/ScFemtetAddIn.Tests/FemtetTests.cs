@@ -22,6 +22,7 @@ namespace ScFemtetAddIn.Tests
         readonly int[] femtetsBefore = Process.GetProcessesByName("Femtet").Select(p => p.Id).ToArray();
         readonly string design = Path.GetTempFileName();
         readonly string tmpDir = Environment.GetEnvironmentVariable("TMPDIR");
+        readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
         public FemtetTests()
         {
@@ -39,6 +40,8 @@ namespace ScFemtetAddIn.Tests
             RegisterMacro(macroPath);
             Environment.SetEnvironmentVariable("TMPDIR", tmpDir);
             File.Delete(design);
+            if (Directory.Exists(folder)) // このフォルダーの Femtet.exe を終了させてから消す
+                Directory.Delete(folder, true);
         }
 
         static void RegisterMacro(string path)
@@ -114,7 +117,6 @@ namespace ScFemtetAddIn.Tests
         public void ExportToFemtet_ErrorPaths_ShowTheirMessage(string femtet, string message)
         {
             OpenDesign("design one");
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             switch (femtet)
             {
                 case "macro missing":
@@ -136,15 +138,12 @@ namespace ScFemtetAddIn.Tests
             string[] boxes = Execute(ExportToFemtetCapsule.CommandName);
 
             Assert.StartsWith(message, Assert.Single(boxes));
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
         }
 
         [Fact]
         public void ExportToFemtet_AfterParametricIFFailedToLoad_LoadsItAgain()
         {
             OpenDesign("design one");
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
             RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
@@ -156,7 +155,6 @@ namespace ScFemtetAddIn.Tests
 
             Assert.Empty(Execute(ExportToFemtetCapsule.CommandName));
             Assert.Equal("design one", File.ReadAllText(ImportedXTPath));
-            Directory.Delete(folder, true);
         }
 
         [Theory]
