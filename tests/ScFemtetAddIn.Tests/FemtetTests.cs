@@ -49,6 +49,16 @@ namespace ScFemtetAddIn.Tests
             Registry.ClassesRoot.CreateSubKey(FemtetOperation.FEMTETMACRO_WIN64_PATH_KEY).SetValue("", path);
         }
 
+        /// <summary>
+        /// マクロだけがあり、Femtet.exe と ParametricIF.dll のないフォルダーをマクロの場所として登録する
+        /// </summary>
+        void RegisterMacroWithoutFemtet()
+        {
+            Directory.CreateDirectory(folder);
+            File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
+            RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
+        }
+
         static FemtetOperation Operation => (FemtetOperation)myFO.GetValue(null);
 
         void OpenDesign(string text)
@@ -125,10 +135,8 @@ namespace ScFemtetAddIn.Tests
                 case "older Femtet": // ELF の Femtet.exe のファイルバージョンは 0.0
                     RegisterMacro(Path.Combine(Path.GetDirectoryName(macroPath), FemtetOperation.FEMTET_EXE_NAME));
                     break;
-                case "no Femtet.exe": // マクロだけがあり、Femtet.exe と ParametricIF.dll のないフォルダー
-                    Directory.CreateDirectory(folder);
-                    File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
-                    RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
+                case "no Femtet.exe":
+                    RegisterMacroWithoutFemtet();
                     break;
                 case "no new project": // 一時フォルダーがファイルのため、Femtet は新規プロジェクトを作れない
                     Environment.SetEnvironmentVariable("TMPDIR", design);
@@ -144,9 +152,7 @@ namespace ScFemtetAddIn.Tests
         public void ExportToFemtet_AfterParametricIFFailedToLoad_LoadsItAgain()
         {
             OpenDesign("design one");
-            Directory.CreateDirectory(folder);
-            File.Copy(macroPath, Path.Combine(folder, Path.GetFileName(macroPath)));
-            RegisterMacro(Path.Combine(folder, Path.GetFileName(macroPath)));
+            RegisterMacroWithoutFemtet();
             Assert.StartsWith("Femtetの起動に失敗しました", Assert.Single(Execute(ExportToFemtetCapsule.CommandName)));
 
             // Femtet のインストールを終えてから、もう一度実行する
