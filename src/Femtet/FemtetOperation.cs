@@ -42,7 +42,7 @@ namespace ScFemtetAddIn
         public const string FEMTET_EXE_NAME = "Femtet.exe";
         public const string FEMTET_PROJECT_EXTENSION = ".femprj";
         public const string FEMTET_DEFAULT_PROJECT_DIR_NAME = "Femtet";
-        public const string XT_FILE_EXETNSION = ".x_t";
+        public const string XT_FILE_EXTENSION = ".x_t";
         public const string FEMTET_MRUPROJECT_KEY = "Software\\Lorsara Software\\Femtet2014\\Femtet\\MruProject";
 
 
@@ -762,7 +762,7 @@ namespace ScFemtetAddIn
                 {
                     _femXTFilePath.Append(Path.GetFileNameWithoutExtension(FemtetProjFileName));
                 }
-                _femXTFilePath.Append(XT_FILE_EXETNSION);
+                _femXTFilePath.Append(XT_FILE_EXTENSION);
             }
             else
             {
@@ -779,7 +779,7 @@ namespace ScFemtetAddIn
                     _femtetProjFilePath.Append(FEMTET_PROJECT_EXTENSION);
                 }
                 _femXTFilePath.Append(Path.GetFileNameWithoutExtension(FemtetProjFileName));
-                _femXTFilePath.Append(XT_FILE_EXETNSION);
+                _femXTFilePath.Append(XT_FILE_EXTENSION);
             }
 
             outProjectPath = _femtetProjFilePath.ToString();

@@ -86,7 +86,7 @@ namespace ScFemtetAddIn.Tests
 
             Assert.Equal("Femtet", Process.GetProcessById(Operation.FemtetProcID).ProcessName);
             Assert.EndsWith(FemtetOperation.FEMTET_PROJECT_EXTENSION, Operation.FemtetProjFileName);
-            Assert.Equal(Path.ChangeExtension(Operation.FemtetProjFileName, FemtetOperation.XT_FILE_EXETNSION), ImportedXTPath);
+            Assert.Equal(Path.ChangeExtension(Operation.FemtetProjFileName, FemtetOperation.XT_FILE_EXTENSION), ImportedXTPath);
             Assert.Equal("design one", File.ReadAllText(ImportedXTPath));
         }
 
