@@ -41,7 +41,7 @@ namespace ScFemtetAddIn
         public const string FEMTETMACRO_WIN64_PATH_KEY = "TypeLib\\{7D1A10D9-22CE-4EDE-80FB-26A1E307D9FA}\\1.0\\0\\win64";
         public const string FEMTET_EXE_NAME = "Femtet.exe";
         public const string FEMTET_PROJECT_EXTENSION = ".femprj";
-        public const string FEMTET_DEFAULT_PROJECT_DIR_NAME = "Femtet";
+        public const string FEMTET_PROCESS_NAME = "Femtet";
         public const string XT_FILE_EXTENSION = ".x_t";
         public const string FEMTET_MRUPROJECT_KEY = "Software\\Lorsara Software\\Femtet2014\\Femtet\\MruProject";
 
@@ -79,7 +79,7 @@ namespace ScFemtetAddIn
                     return false;
                 }
 
-                return string.Equals(p.ProcessName, FEMTET_DEFAULT_PROJECT_DIR_NAME, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(p.ProcessName, FEMTET_PROCESS_NAME, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
