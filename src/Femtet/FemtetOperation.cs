@@ -103,19 +103,19 @@ namespace ScFemtetAddIn
                         ResetBinding();
                     }
 
-                    uint hwnd = 0;
+                    uint procID = 0;
                     try
                     {
-                        hwnd = myFem.FindFreeFemtet();
+                        procID = myFem.FindFreeFemtet();
                     }
                     catch
                     {
-                        hwnd = 0;
+                        procID = 0;
                     }
 
-                    if (0u != hwnd && myFem.SetCurrentFemtet(hwnd))
+                    if (0u != procID && myFem.SetCurrentFemtet(procID))
                     {
-                        FemtetProcID = (int)hwnd;
+                        FemtetProcID = (int)procID;
                         return true;
                     }
                 }
@@ -470,19 +470,19 @@ namespace ScFemtetAddIn
             }
 
             // FindFreeFemtet で取得できる場合はそれを採用
-            uint newHwnd = 0;
+            uint newProcID = 0;
             try
             {
-                newHwnd = myFem.FindFreeFemtet();
+                newProcID = myFem.FindFreeFemtet();
             }
             catch (Exception e)
             {
                 ErrMsg = "FindFreeFemtet失敗: " + e.Message;
-                newHwnd = 0;
+                newProcID = 0;
             }
-            if (0u != newHwnd && myFem.SetCurrentFemtet(newHwnd))
+            if (0u != newProcID && myFem.SetCurrentFemtet(newProcID))
             {
-                FemtetProcID = (int)newHwnd;
+                FemtetProcID = (int)newProcID;
                 if (IsValidHwnd(myFem.GetCurrentHWnd()))
                 {
                     return true;
