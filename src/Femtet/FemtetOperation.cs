@@ -216,8 +216,7 @@ namespace ScFemtetAddIn
                     return null; // FemtetMacroが見つからない
                 }
 
-                object ret = null;
-                ret = macroKey.GetValue(regSubKey);
+                object ret = macroKey.GetValue(regSubKey);
                 macroKey.Close();
 
                 return ret;
